@@ -1,0 +1,101 @@
+using System;
+using System.Xml;
+using System.IO;
+using Sensors;
+
+namespace WaterLevel
+{
+    class settings
+    {
+        private GVector calibration;
+        public GVector Calibration
+        {
+            get
+            {
+                return this.calibration;
+            }
+            set
+            {
+                this.calibration = value;
+            }
+        }
+
+        private String xmlFile = fullAppPath + "\\settings.xml";
+
+        public settings()
+        {
+            this.load();
+        }
+
+        public void save()
+        {
+            XmlDocument xmlFile = new XmlDocument();
+
+            XmlNode dynSettings = xmlFile.CreateElement("Settings");
+
+            XmlElement xcal = xmlFile.CreateElement("ycalibration");
+            xcal.SetAttribute("value", Convert.ToString(this.calibration.Y));
+            dynSettings.AppendChild(xcal);
+
+            XmlElement ycal = xmlFile.CreateElement("xcalibration");
+            ycal.SetAttribute("value", Convert.ToString(this.calibration.X));
+            dynSettings.AppendChild(ycal);
+
+            XmlElement zcal = xmlFile.CreateElement("zcalibration");
+            zcal.SetAttribute("value", Convert.ToString(this.calibration.Z));
+            dynSettings.AppendChild(zcal);
+            
+            xmlFile.AppendChild(dynSettings);
+            
+            xmlFile.Save(this.xmlFile);
+        }
+
+        private void load()
+        {
+            if (File.Exists(this.xmlFile))
+            {
+                XmlDocument dynFile = new XmlDocument();
+                dynFile.XmlResolver = null;
+                dynFile.Load(this.xmlFile);
+
+                XmlNodeReader reader = new XmlNodeReader(dynFile);
+
+                while (reader.Read())
+                {
+                    if (reader.NodeType == XmlNodeType.Element)
+                    {
+                        switch (reader.Name)
+                        {
+                            case "ycalibration":
+                                while (reader.MoveToNextAttribute())
+                                {
+                                    if (reader.Name == "value")
+                                        this.calibration.Y = Convert.ToDouble(reader.Value);
+                                }
+                                break;
+                            case "xcalibration":
+                                while (reader.MoveToNextAttribute())
+                                {
+                                    if (reader.Name == "value")
+                                        this.calibration.X = Convert.ToDouble(reader.Value);
+                                }
+                                break;
+                            case "zcalibration":
+                                while (reader.MoveToNextAttribute())
+                                {
+                                    if (reader.Name == "value")
+                                        this.calibration.Z = Convert.ToDouble(reader.Value);
+                                }
+                                break;
+                        }
+                    }
+                }
+            }
+            else
+                this.save();
+        }
+
+        public static string fullAppName = System.Reflection.Assembly.GetCallingAssembly().GetName().CodeBase; 
+        public static string fullAppPath = System.IO.Path.GetDirectoryName(fullAppName);
+    }
+}
