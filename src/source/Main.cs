@@ -249,7 +249,7 @@ namespace WaterLevel
             // Main
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(192F, 192F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.AutoScroll = true;
             this.ClientSize = new System.Drawing.Size(480, 588);
             this.Location = new System.Drawing.Point(0, 0);

@@ -20,7 +20,7 @@ namespace WaterLevel
             }
         }
 
-        private String xmlFile = fullAppPath + "\\settings.xml";
+        private String xmlFile = Path.Combine(fullAppPath, "settings.xml");
 
         public settings()
         {
@@ -95,7 +95,7 @@ namespace WaterLevel
                 this.save();
         }
 
-        public static string fullAppName = System.Reflection.Assembly.GetCallingAssembly().GetName().CodeBase; 
+        public static string fullAppName = System.Reflection.Assembly.GetExecutingAssembly().Location; 
         public static string fullAppPath = System.IO.Path.GetDirectoryName(fullAppName);
     }
 }
