@@ -127,11 +127,11 @@ namespace WaterLevel.Tests
                 Timer wait = (Timer)Field(form, "tmrCalibrate");
 
                 Answer(DialogResult.Cancel);
-                Call(form, "menuItem1_Click", form, EventArgs.Empty);
+                Call(form, "miCalibrate_Click", form, EventArgs.Empty);
                 Assert.False(wait.Enabled);
 
                 Answer(DialogResult.OK);
-                Call(form, "menuItem1_Click", form, EventArgs.Empty);
+                Call(form, "miCalibrate_Click", form, EventArgs.Empty);
                 Assert.True(wait.Enabled);
                 Assert.Equal(2000, wait.Interval);
 
@@ -150,7 +150,7 @@ namespace WaterLevel.Tests
         {
             Main form = new Main();
             form.Show();
-            Call(form, "menuItem2_Click", form, EventArgs.Empty);
+            Call(form, "miExit_Click", form, EventArgs.Empty);
             Assert.True(form.IsDisposed);
             Assert.Null(Field(form, "LightSensor"));
         }

@@ -54,7 +54,7 @@ namespace WaterLevel
         private System.Windows.Forms.MainMenu mnMain;
         private System.Windows.Forms.Timer tmrUpdate;
         private System.Windows.Forms.MenuItem miCalibrate;
-        private System.Windows.Forms.MenuItem mnExit;
+        private System.Windows.Forms.MenuItem miExit;
         private System.Windows.Forms.Timer tmrCalibrate;
 
         private System.ComponentModel.IContainer components;
@@ -179,12 +179,12 @@ namespace WaterLevel
             LightSensor = null;
         }
 
-        private void menuItem2_Click(object sender, System.EventArgs e)
+        private void miExit_Click(object sender, System.EventArgs e)
         {
             this.Close();
         }
 
-        private void menuItem1_Click(object sender, System.EventArgs e)
+        private void miCalibrate_Click(object sender, System.EventArgs e)
         {
             if (DialogResult.OK == MessageBox.Show("Please lay down the pda on a flat surface and dont move it.\nAfter 2 seconds the calibration will take place\nPress OK to continue.", "Calibration", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2))
             {
@@ -216,7 +216,7 @@ namespace WaterLevel
         {
             this.mnMain = new System.Windows.Forms.MainMenu();
             this.miCalibrate = new System.Windows.Forms.MenuItem();
-            this.mnExit = new System.Windows.Forms.MenuItem();
+            this.miExit = new System.Windows.Forms.MenuItem();
             this.tmrUpdate = new System.Windows.Forms.Timer();
             this.tmrCalibrate = new System.Windows.Forms.Timer();
             this.SuspendLayout();
@@ -224,17 +224,17 @@ namespace WaterLevel
             // mnMain
             // 
             this.mnMain.MenuItems.Add(this.miCalibrate);
-            this.mnMain.MenuItems.Add(this.mnExit);
+            this.mnMain.MenuItems.Add(this.miExit);
             // 
             // miCalibrate
             // 
             this.miCalibrate.Text = "Calibrate";
-            this.miCalibrate.Click += new System.EventHandler(this.menuItem1_Click);
+            this.miCalibrate.Click += new System.EventHandler(this.miCalibrate_Click);
             // 
-            // mnExit
+            // miExit
             // 
-            this.mnExit.Text = "Exit";
-            this.mnExit.Click += new System.EventHandler(this.menuItem2_Click);
+            this.miExit.Text = "Exit";
+            this.miExit.Click += new System.EventHandler(this.miExit_Click);
             // 
             // tmrUpdate
             // 
