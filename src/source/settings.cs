@@ -29,25 +29,25 @@ namespace WaterLevel
 
         public void save()
         {
-            XmlDocument xmlFile = new XmlDocument();
+            XmlDocument dynFile = new XmlDocument();
 
-            XmlNode dynSettings = xmlFile.CreateElement("Settings");
+            XmlNode dynSettings = dynFile.CreateElement("Settings");
 
-            XmlElement xcal = xmlFile.CreateElement("ycalibration");
-            xcal.SetAttribute("value", Convert.ToString(this.calibration.Y));
-            dynSettings.AppendChild(xcal);
-
-            XmlElement ycal = xmlFile.CreateElement("xcalibration");
-            ycal.SetAttribute("value", Convert.ToString(this.calibration.X));
+            XmlElement ycal = dynFile.CreateElement("ycalibration");
+            ycal.SetAttribute("value", Convert.ToString(this.calibration.Y));
             dynSettings.AppendChild(ycal);
 
-            XmlElement zcal = xmlFile.CreateElement("zcalibration");
+            XmlElement xcal = dynFile.CreateElement("xcalibration");
+            xcal.SetAttribute("value", Convert.ToString(this.calibration.X));
+            dynSettings.AppendChild(xcal);
+
+            XmlElement zcal = dynFile.CreateElement("zcalibration");
             zcal.SetAttribute("value", Convert.ToString(this.calibration.Z));
             dynSettings.AppendChild(zcal);
             
-            xmlFile.AppendChild(dynSettings);
+            dynFile.AppendChild(dynSettings);
             
-            xmlFile.Save(this.xmlFile);
+            dynFile.Save(this.xmlFile);
         }
 
         private void load()
