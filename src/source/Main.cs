@@ -96,7 +96,7 @@ namespace WaterLevel
 
         private void drawBars(Graphics g)
         {
-            g.FillRectangle(solidBrush, lightValueContainer.X, lightValueContainer.Y, Math.Min((int)(lumens / 2.0), 455), 25);
+            g.FillRectangle(solidBrush, lightValueContainer.X, lightValueContainer.Y, Math.Min((int)(lumens / 2.0), lightValueContainer.Width), lightValueContainer.Height);
 
             ImageAttributes imageAttr = new ImageAttributes();
             imageAttr.SetColorKey(Color.FromArgb(255, 0, 255), Color.FromArgb(255, 0, 255));
@@ -131,9 +131,9 @@ namespace WaterLevel
             tx = g.MeasureString(xcorrect, textFont);
             ty = g.MeasureString(ycorrect, textFont);
 
-            g.DrawString(ycorrect + '°', textFont, blackBrush, (float)(veriTubeContainer.Right - 5), (veriTubeContainer.Bottom - veriTubeContainer.Height / 2 - tx.Height / 2)); //y-value
-            g.DrawString(xcorrect + '°', textFont, blackBrush, (float)(horiTubeContainer.Right - horiTubeContainer.Width / 2 - ty.Width / 2) , (horiTubeContainer.Bottom - horiTubeContainer.Height / 2 - ty.Height / 2 + 44)); //x-value
-            g.DrawString(lumensString, textFont, blackBrush, (float)lightValueContainer.Right - lightValueContainer.Width / 2 - t.Width / 2, (float)lightValueContainer.Bottom - lightValueContainer.Height / 2 - t.Height / 2); //lux
+            g.DrawString(ycorrect + '°', textFont, blackBrush, veriTubeContainer.Right - 5, (veriTubeContainer.Bottom - veriTubeContainer.Height / 2 - tx.Height / 2)); //y-value
+            g.DrawString(xcorrect + '°', textFont, blackBrush, horiTubeContainer.Right - horiTubeContainer.Width / 2 - ty.Width / 2, (horiTubeContainer.Bottom - horiTubeContainer.Height / 2 - ty.Height / 2 + 44)); //x-value
+            g.DrawString(lumensString, textFont, blackBrush, lightValueContainer.Right - lightValueContainer.Width / 2 - t.Width / 2, lightValueContainer.Bottom - lightValueContainer.Height / 2 - t.Height / 2); //lux
         }
 
         private void drawLines(Graphics g)
@@ -271,8 +271,7 @@ namespace WaterLevel
         [MTAThread]
         static void Main()
         {
-            Main mainForm = new Main();
-            Application.Run(mainForm);
+            Application.Run(new Main());
         }
     }
 }
